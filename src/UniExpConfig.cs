@@ -113,6 +113,7 @@ namespace UniExpCommon
                 SW.WriteLine("ClientPort:" + ClientPort.ToString());
                 SW.WriteLine("SimulatorPort:" + SimulatorPort.ToString());
                 SW.WriteLine("MasterPort:" + MasterPort.ToString());
+                SW.WriteLine("ListeningInterval:" + ListeningInterval.ToString());
                 if (IfSendEstimatedTimeDelay) SW.WriteLine("IfSendEstimatedTimeDelay:Yes");
                 else SW.WriteLine("IfSendEstimatedTimeDelay:No");
                 if (IfLocalWork) SW.WriteLine("IfLocalWork:Yes");
