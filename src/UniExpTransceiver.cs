@@ -39,6 +39,7 @@ namespace UniExpCommon
 
         public void DisplayMsg(string MsgTxt)
         {
+            Console.WriteLine(MsgTxt);
         }
 
         public void ContentProcessing(string ContentTxt)
