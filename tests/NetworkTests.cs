@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Threading;
+using UniExpCommon;
+using Xunit;
+
+namespace UniExpCommon.Tests
+{
+    public class NetworkTests
+    {
+        private static bool WaitFor(List<string> ReceivedList, string ContentTxt)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                lock (ReceivedList) if (ReceivedList.Contains(ContentTxt)) return true;
+                Thread.Sleep(20);
+            }
+            return false;
+        }
+
+        [Fact]
+        public void StartedNetworkHandsOnTextsUntilPausedAndAgainAfterResume()
+        {
+            List<string> ReceivedList = new List<string>();
+            UniExpNetwork Network = new UniExpNetwork(true);
+            Network.LocalPort = 61010;
+            Network.Config.DataTransceiverPort = 61010;
+            Network.ContentProcessing = ContentTxt => { lock (ReceivedList) ReceivedList.Add(ContentTxt); };
+            Network.Start();
+            try
+            {
+                Network.SendMessage("Hello");
+                Assert.True(WaitFor(ReceivedList, "Hello"));
+
+                Network.Pause();
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 61010));
+                Network.SendMessage("127.0.0.1", 61010, "Lost");
+
+                Network.Resume();
+                Network.SendMessage("127.0.0.1", 61010, "Again");
+                Assert.True(WaitFor(ReceivedList, "Again"));
+                Assert.DoesNotContain("Lost", ReceivedList);
+            }
+            finally
+            {
+                Network.Stop();
+            }
+        }
+
+        [Fact]
+        public void WithoutTransceiverSendMessageHandsTextStraightOn()
+        {
+            List<string> ReceivedList = new List<string>();
+            UniExpNetwork Network = new UniExpNetwork();
+            Assert.True(Network.IfConnected);
+            Network.IfTransceiverRequired = false;
+            Network.ContentProcessing = ContentTxt => ReceivedList.Add(ContentTxt);
+            Network.SendMessage("[Speed][]SetSpeed#50");
+            Assert.Equal(new[] { "[Speed][]SetSpeed#50" }, ReceivedList);
+        }
+    }
+}
