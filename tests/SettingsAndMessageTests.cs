@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using UniExpCommon;
 using Xunit;
 
@@ -31,14 +32,8 @@ namespace UniExpCommon.Tests
                 Config.IfSendEstimatedTimeDelay = false;
                 Assert.True(Config.SaveConfig());
                 UniExpConfig Loaded = new UniExpConfig();
-                Assert.Equal("localhost", Loaded.DataTransceiverIP);
-                Assert.Equal(61000, Loaded.DataTransceiverPort);
-                Assert.Equal(61001, Loaded.ClientPort);
-                Assert.Equal(61002, Loaded.SimulatorPort);
-                Assert.Equal(61003, Loaded.MasterPort);
-                Assert.Equal(50, Loaded.ListeningInterval);
-                Assert.False(Loaded.IfSendEstimatedTimeDelay);
-                Assert.True(Loaded.IfLocalWork);
+                foreach (FieldInfo Field in typeof(UniExpConfig).GetFields())
+                    Assert.Equal(Field.GetValue(Config), Field.GetValue(Loaded));
             }
             finally
             {
