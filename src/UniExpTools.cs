@@ -6,7 +6,7 @@ namespace UniExpTools
 {
     public class UniExpTools
     {
-        public string DateTimeFormat = "yyyy-MM-dd HH:mm:ss:ffffff";
+        private const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss:ffffff";
 
         /// <summary>
         /// Fills PairsObject from a text such as "Type:Participant;Name:P1;Port:60531"
