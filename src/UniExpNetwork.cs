@@ -196,10 +196,7 @@ namespace UniExpCommon
                         dataStream = tcClient.GetStream();
                         SR = new StreamReader(dataStream);
 
-                        while (SR.Peek() > (-1))
-                        {
-                            RecievedTxtMessage += Convert.ToChar(SR.Read()).ToString();
-                        }
+                        RecievedTxtMessage = SR.ReadToEnd();
 
                         SR.Close();
                         SR = null;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using UniExpCommon;
@@ -31,6 +32,15 @@ namespace UniExpCommon.Tests
             {
                 Network.SendMessage("Hello");
                 Assert.True(WaitFor(ReceivedList, "Hello"));
+
+                using (TcpClient Sender = new TcpClient("127.0.0.1", 61010))
+                {
+                    StreamWriter SW = new StreamWriter(Sender.GetStream());
+                    SW.Write("[Speed][]"); SW.Flush();
+                    Thread.Sleep(300);
+                    SW.Write("SetSpeed#50"); SW.Flush();
+                }
+                Assert.True(WaitFor(ReceivedList, "[Speed][]SetSpeed#50"));
 
                 Network.Pause();
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 61010));
