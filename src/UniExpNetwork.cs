@@ -23,6 +23,7 @@ namespace UniExpCommon
         public bool IfStarted = false;
         public bool IfTransceiverRequired = true;
         public bool IfToInit = true;
+        private bool IfRetrying = false;
 
         public string LocalClientName = "";
         public int LocalPort = 60530;
@@ -256,10 +257,12 @@ namespace UniExpCommon
                 if (dataStream != null) dataStream.Close();
                 if (tcClient != null) tcClient.Close();
 
-                if (!ContentTxt.Contains("RemoveClient") && IfTransceiverRequired)
+                if (!ContentTxt.Contains("RemoveClient") && IfTransceiverRequired && !IfRetrying)
                 {
                     CorrectNetworking();
+                    IfRetrying = true;
                     SendMessage(ContentTxt);
+                    IfRetrying = false;
                 }
             }
         }

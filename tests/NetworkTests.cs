@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using UniExpCommon;
 using Xunit;
 
@@ -54,6 +56,41 @@ namespace UniExpCommon.Tests
             finally
             {
                 Network.Stop();
+            }
+        }
+
+        [Fact]
+        public void FailedSendOpensTheDialogOnceWhenTheTransceiverPortStaysClosed()
+        {
+            string OriginalTxt = File.ReadAllText("Config.txt");
+            UniExpNetwork Network = new UniExpNetwork();
+            Network.Config.DataTransceiverPort = 61011;
+            TcpListener LateTransceiver = new TcpListener(IPAddress.Loopback, 61011);
+            int DialogCount = 0;
+            System.Windows.Forms.Timer Clicker = new System.Windows.Forms.Timer();
+            Clicker.Interval = 100;
+            Clicker.Tick += (sender, e) =>
+            {
+                foreach (Form Item in Application.OpenForms)
+                {
+                    if (!(Item is ConnectTransceiver) || Item.Tag != null) continue;
+                    Item.Tag = ++DialogCount;
+                    if (DialogCount == 2) LateTransceiver.Start();
+                    ((Button)Item.Controls["btn_Try"]).PerformClick();
+                    return;
+                }
+            };
+            Clicker.Start();
+            try
+            {
+                Network.SendMessage("Hello");
+                Assert.Equal(1, DialogCount);
+            }
+            finally
+            {
+                Clicker.Stop();
+                LateTransceiver.Stop();
+                File.WriteAllText("Config.txt", OriginalTxt);
             }
         }
 
