@@ -281,9 +281,16 @@ namespace UniExpCommon
         public static string GetLocalIP()
         {
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP);
-            socket.Connect("8.8.8.8", 65530);
-            IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
-            string localhostIP = endPoint.Address.ToString();
+            string localhostIP = "127.0.0.1";
+            try
+            {
+                socket.Connect("8.8.8.8", 65530);
+                IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
+                localhostIP = endPoint.Address.ToString();
+            }
+            catch (Exception)
+            {
+            }
             socket.Close();
             return localhostIP;
         }
