@@ -87,7 +87,7 @@ namespace UniExpCommon
             }
             if (ContentTxt.Contains("QueryTransceiverTime#"))
             {
-                if (string.IsNullOrEmpty(ClientName)) return;
+                if (string.IsNullOrEmpty(ClientName) || objClientInfo == null) return;
                 NetProcessing.SendMessage(DestinationIP, DestinationPort, "ReplyTransceiverTime#" + DateTime.Now.ToString(DateTimeFormat));
                 return;
             }
